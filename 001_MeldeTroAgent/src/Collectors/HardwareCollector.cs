@@ -318,3 +318,17 @@ public class DiskInfoDto
     /// </summary>
     public double UsedPercent => SizeBytes > 0 ? (double)UsedSpaceBytes / SizeBytes * 100 : 0;
 }
+
+public class NetworkAdapterDto
+{
+    public string Name { get; set; } = "";
+    public string? Description { get; set; }
+    public string MacAddress { get; set; } = "";
+    public List<string> IpAddresses { get; set; } = new();
+    public List<string> SubnetMasks { get; set; } = new();
+    public bool DhcpEnabled { get; set; }
+    public string? DhcpServer { get; set; }
+    public List<string> DnsServers { get; set; } = new();
+    public string? DefaultGateway { get; set; }
+    public string ConnectionStatus { get; set; } = "";
+}

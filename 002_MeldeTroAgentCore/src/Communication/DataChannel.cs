@@ -50,7 +50,7 @@ public class DataChannel
         JsonElement data,
         string type,
         DateTime collectedAt,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var request = new
         {
@@ -70,7 +70,7 @@ public class DataChannel
     /// </summary>
     public async Task<DataSubmissionResult> SubmitLogsAsync(
         JsonElement logs,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var request = new
         {
@@ -90,7 +90,7 @@ public class DataChannel
     /// </summary>
     public async Task<DataSubmissionResult> SubmitTaskResultAsync(
         JsonElement result,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         return await SubmitAsync(
             $"/api/agents/{AgentId}/task-result",
@@ -103,7 +103,7 @@ public class DataChannel
     /// </summary>
     public async Task<DataSubmissionResult> SubmitMonitoringAsync(
         JsonElement data,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var request = new
         {

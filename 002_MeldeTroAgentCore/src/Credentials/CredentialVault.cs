@@ -4,6 +4,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using MeldeTro.Agent.Core.Ipc;
+using MeldeTro.Agent.SDK.Credentials;
 using MeldeTro.Agent.SDK.Ipc;
 
 namespace MeldeTro.Agent.Core.Credentials;

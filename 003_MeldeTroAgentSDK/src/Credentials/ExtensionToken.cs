@@ -5,7 +5,7 @@ namespace MeldeTro.Agent.SDK.Credentials;
 /// <summary>
 /// Extension authentication token embedded in the private key hash.
 /// </summary>
-internal class ExtensionToken
+public class ExtensionToken
 {
     /// <summary>
     /// Unique token identifier for audit logging.

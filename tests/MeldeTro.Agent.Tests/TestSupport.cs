@@ -1,0 +1,115 @@
+using System.IO.Pipes;
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using MeldeTro.Agent.SDK.Ipc;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MeldeTro.Agent.Tests;
+
+/// <summary>
+/// An HTTP handler that answers from the test's function and records every request with its body.
+/// </summary>
+public sealed class FakeHttpHandler : HttpMessageHandler
+{
+    private readonly Func<HttpRequestMessage, (HttpStatusCode Status, string Body)> _answer;
+
+    public FakeHttpHandler(Func<HttpRequestMessage, (HttpStatusCode, string)> answer) => _answer = answer;
+
+    public List<(string Method, string Path, string Body)> Requests { get; } = new();
+
+    public HttpClient Client() => new(this) { BaseAddress = new Uri("http://meldetro.test") };
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        var body = request.Content == null ? "" : await request.Content.ReadAsStringAsync(ct);
+        lock (Requests)
+        {
+            Requests.Add((request.Method.Method, request.RequestUri!.AbsolutePath, body));
+        }
+        var (status, answer) = _answer(request);
+        return new HttpResponseMessage(status) { Content = new StringContent(answer, Encoding.UTF8, "application/json") };
+    }
+}
+
+/// <summary>
+/// A plain pipe client that speaks the one-line-of-JSON wire format.
+/// </summary>
+public sealed class RawPipeClient : IAsyncDisposable
+{
+    private readonly NamedPipeClientStream _pipe;
+    private readonly StreamReader _reader;
+    private readonly StreamWriter _writer;
+
+    private RawPipeClient(NamedPipeClientStream pipe)
+    {
+        _pipe = pipe;
+        _reader = new StreamReader(pipe);
+        _writer = new StreamWriter(pipe) { AutoFlush = true };
+    }
+
+    public static async Task<RawPipeClient> ConnectAsync(string pipeName)
+    {
+        var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        await pipe.ConnectAsync(5000);
+        return new RawPipeClient(pipe);
+    }
+
+    public async Task<IpcMessage> RequestAsync(string source, string action, object? payload = null)
+    {
+        var request = new IpcMessage
+        {
+            Type = IpcMessageType.Request,
+            Action = action,
+            Source = source,
+            Payload = payload == null ? null : JsonSerializer.SerializeToElement(payload)
+        };
+        await _writer.WriteLineAsync(JsonSerializer.Serialize(request));
+        var answer = await ReadAsync() ?? throw new IOException("Connection closed");
+        Assert.Equal(request.Id, answer.CorrelationId);
+        return answer;
+    }
+
+    /// <summary>
+    /// The next message, or null when the server closed the connection.
+    /// </summary>
+    public async Task<IpcMessage?> ReadAsync()
+    {
+        var line = await _reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(15));
+        return line == null ? null : JsonSerializer.Deserialize<IpcMessage>(line);
+    }
+
+    public async ValueTask DisposeAsync() => await _pipe.DisposeAsync();
+}
+
+/// <summary>
+/// Keeps the machine's stored agent credentials aside while a test writes its own.
+/// </summary>
+public sealed class StoredCredentialsScope : IDisposable
+{
+    private static readonly string CredentialsPath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+        "DORVOLOR", "MeldeTro", "Agent", "credentials.dat");
+
+    private readonly byte[]? _saved = File.Exists(CredentialsPath) ? File.ReadAllBytes(CredentialsPath) : null;
+
+    public StoredCredentialsScope() => Delete();
+
+    public void Dispose()
+    {
+        Delete();
+        if (_saved != null)
+        {
+            File.WriteAllBytes(CredentialsPath, _saved);
+        }
+    }
+
+    private static void Delete()
+    {
+        if (File.Exists(CredentialsPath))
+        {
+            File.Delete(CredentialsPath);
+        }
+    }
+}
