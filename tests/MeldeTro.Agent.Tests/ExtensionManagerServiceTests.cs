@@ -74,7 +74,8 @@ public class ExtensionManagerServiceTests
             Assert.True(manager.GetExtensions().Single(e => e.Id == $"test.started.{suffix}").IsRunning);
             Assert.DoesNotContain(manager.GetExtensions(), e => e.Id == $"test.skipped.{suffix}");
 
-            await manager.StopAsync(CancellationToken.None);
+            using var stopTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+            await manager.StopAsync(stopTimeout.Token);
             Assert.False(manager.GetExtensions().Single(e => e.Id == $"test.started.{suffix}").IsRunning);
         }
         finally

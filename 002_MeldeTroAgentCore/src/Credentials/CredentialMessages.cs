@@ -15,7 +15,9 @@ public record KeyExchangeResponse(byte[] EncryptedKey, string SessionId, string 
 /// </summary>
 public class CredentialRequest
 {
+    /// <summary>A fresh value; a repeated nonce is refused.</summary>
     public string Nonce { get; set; } = string.Empty;
+    /// <summary>The access asked for, e.g. "credentials:read".</summary>
     public string Scope { get; set; } = string.Empty;
 }
 
@@ -24,10 +26,15 @@ public class CredentialRequest
 /// </summary>
 public class CredentialResponse
 {
+    /// <summary>The ExtensionToken as nonce (12), tag (16), then AES-GCM ciphertext.</summary>
     public byte[] EncryptedToken { get; init; } = Array.Empty<byte>();
+    /// <summary>The token id.</summary>
     public string TokenId { get; init; } = string.Empty;
+    /// <summary>Core's session id.</summary>
     public string SessionId { get; init; } = string.Empty;
+    /// <summary>When the token expires.</summary>
     public DateTime ExpiresAt { get; init; }
+    /// <summary>The server URL.</summary>
     public string ServerUrl { get; init; } = string.Empty;
 }
 

@@ -15,6 +15,9 @@ public class ExtensionProcess
     private readonly string _extensionPath;
     private readonly Guid _agentId;
 
+    /// <summary>
+    /// Wraps the extension in a folder; nothing starts until StartAsync.
+    /// </summary>
     public ExtensionProcess(ILogger logger, ExtensionManifest manifest, string extensionPath, Guid agentId)
     {
         _logger = logger;
@@ -23,12 +26,24 @@ public class ExtensionProcess
         _agentId = agentId;
     }
 
+    /// <summary>
+    /// The extension's manifest.
+    /// </summary>
     public ExtensionManifest Manifest { get; }
 
+    /// <summary>
+    /// The extension id from the manifest.
+    /// </summary>
     public string ExtensionId => Manifest.Id;
 
+    /// <summary>
+    /// The display name from the manifest.
+    /// </summary>
     public string DisplayName => Manifest.DisplayName;
 
+    /// <summary>
+    /// The version from the manifest.
+    /// </summary>
     public string Version => Manifest.Version;
 
     /// <summary>
@@ -36,10 +51,19 @@ public class ExtensionProcess
     /// </summary>
     public Process? Process { get; private set; }
 
+    /// <summary>
+    /// When the process was last started (UTC).
+    /// </summary>
     public DateTime? StartTime { get; private set; }
 
+    /// <summary>
+    /// How many restarts were attempted.
+    /// </summary>
     public int RestartCount { get; private set; }
 
+    /// <summary>
+    /// Whether the process is started and has not exited.
+    /// </summary>
     public bool IsRunning => Process is { HasExited: false };
 
     /// <summary>

@@ -27,6 +27,9 @@ public class NamedPipeIpcServer : IIpcServer, IAsyncDisposable
     private CancellationTokenSource? _cts;
     private Task? _acceptLoop;
 
+    /// <summary>
+    /// Creates the server; it listens once started.
+    /// </summary>
     public NamedPipeIpcServer(ILogger<NamedPipeIpcServer> logger, ProcessIdentityValidator validator, string pipeName = DefaultPipeName)
     {
         _logger = logger;
@@ -34,10 +37,13 @@ public class NamedPipeIpcServer : IIpcServer, IAsyncDisposable
         PipeName = pipeName;
     }
 
+    /// <inheritdoc />
     public string PipeName { get; }
 
+    /// <inheritdoc />
     public int ConnectedExtensionCount => _connections.Count;
 
+    /// <inheritdoc />
     public Task StartAsync(CancellationToken cancellationToken)
     {
         _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -46,6 +52,7 @@ public class NamedPipeIpcServer : IIpcServer, IAsyncDisposable
         return Task.CompletedTask;
     }
 
+    /// <inheritdoc />
     public async Task StopAsync(CancellationToken cancellationToken)
     {
         if (_cts == null)
@@ -67,6 +74,7 @@ public class NamedPipeIpcServer : IIpcServer, IAsyncDisposable
         _logger.LogInformation("IPC server stopped");
     }
 
+    /// <inheritdoc />
     public async Task SendMessageAsync(string extensionId, IpcMessage message, CancellationToken ct = default)
     {
         if (!_connections.TryGetValue(extensionId, out var connection))
@@ -79,6 +87,7 @@ public class NamedPipeIpcServer : IIpcServer, IAsyncDisposable
         await connection.WriteAsync(message, ct);
     }
 
+    /// <inheritdoc />
     public async Task BroadcastAsync(IpcMessage message, CancellationToken ct = default)
     {
         foreach (var extensionId in _connections.Keys)
@@ -94,12 +103,16 @@ public class NamedPipeIpcServer : IIpcServer, IAsyncDisposable
         }
     }
 
+    /// <inheritdoc />
     public void RegisterHandler(string action, Func<IpcMessage, string, Task<IpcMessage?>> handler) => _handlers[action] = handler;
 
+    /// <inheritdoc />
     public bool IsExtensionConnected(string extensionId) => _connections.ContainsKey(extensionId);
 
+    /// <inheritdoc />
     public IEnumerable<string> GetConnectedExtensions() => _connections.Keys.ToList();
 
+    /// <inheritdoc />
     public async ValueTask DisposeAsync() => await StopAsync(CancellationToken.None);
 
     private async Task AcceptLoopAsync(CancellationToken ct)
