@@ -112,11 +112,12 @@ public class ExtensionProcess
     /// </summary>
     public async Task StopAsync(CancellationToken ct)
     {
-        var process = Process;
-        if (process == null || process.HasExited)
+        if (!IsRunning)
         {
             return;
         }
+
+        var process = Process!;
 
         using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeoutCts.CancelAfter(TimeSpan.FromSeconds(Manifest.Health.ShutdownTimeoutSeconds));

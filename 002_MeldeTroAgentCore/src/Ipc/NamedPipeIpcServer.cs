@@ -161,27 +161,23 @@ public class NamedPipeIpcServer : IIpcServer, IAsyncDisposable
                     continue;
                 }
 
-                if (extensionId == null)
+                // The first message names the extension; every message is checked against its process.
+                var isFirst = extensionId == null;
+                extensionId ??= message.Source ?? string.Empty;
+                if (!_validator.IsValidExtension(extensionId))
                 {
-                    extensionId = message.Source ?? string.Empty;
-                    if (!_validator.IsValidExtension(extensionId))
-                    {
-                        _logger.LogWarning("Rejected IPC connection for {ExtensionId}: no running process started by Core", extensionId);
-                        extensionId = null;
-                        break;
-                    }
+                    _logger.LogWarning("Dropping IPC connection of {ExtensionId}: no running process started by Core", extensionId);
+                    break;
+                }
 
+                if (isFirst)
+                {
                     if (_connections.TryGetValue(extensionId, out var previous))
                     {
                         previous.Dispose();
                     }
                     _connections[extensionId] = connection;
                     _logger.LogInformation("Extension {ExtensionId} connected", extensionId);
-                }
-                else if (!_validator.IsValidExtension(extensionId))
-                {
-                    _logger.LogWarning("Dropping IPC connection of {ExtensionId}: its process is gone", extensionId);
-                    break;
                 }
 
                 _ = DispatchAsync(connection, message, extensionId, ct);
