@@ -1,13 +1,10 @@
 using System.Diagnostics;
 using System.Net;
 using System.Text.Json;
-using MeldeTro.Agent.Configuration;
-using MeldeTro.Agent.Core.Communication;
 using MeldeTro.Agent.Core.Configuration;
 using MeldeTro.Agent.Core.Credentials;
 using MeldeTro.Agent.Core.Ipc;
 using MeldeTro.Agent.Core.Services;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace MeldeTro.Agent.Tests;
 
@@ -85,21 +82,8 @@ public class ExtensionManagerServiceTests
         }
     }
 
-    private (NamedPipeIpcServer, ExtensionManagerService, CredentialVault) Create(FakeHttpHandler handler, bool startRegistration)
-    {
-        var server = new NamedPipeIpcServer(NullLogger<NamedPipeIpcServer>.Instance, _validator, _pipeName);
-        var vault = new CredentialVault(NullLogger<CredentialVault>.Instance, server);
-        var registration = new RegistrationService(NullLogger<RegistrationService>.Instance, handler.Client(),
-            new AgentSettings(), _coreState, vault);
-        if (startRegistration)
-        {
-            _ = registration.StartAsync(CancellationToken.None);
-        }
-        var dataChannel = new DataChannel(handler.Client(), NullLogger<DataChannel>.Instance, _coreState);
-        var manager = new ExtensionManagerService(NullLogger<ExtensionManagerService>.Instance, server, _validator,
-            vault, dataChannel, registration, _coreState.AgentId);
-        return (server, manager, vault);
-    }
+    private (NamedPipeIpcServer, ExtensionManagerService, CredentialVault) Create(FakeHttpHandler handler, bool startRegistration) =>
+        CoreParts.Create(handler, _validator, _coreState, _pipeName, startRegistration);
 
     /// <summary>
     /// An extension folder whose entry point is a shell script that sleeps until it is killed.

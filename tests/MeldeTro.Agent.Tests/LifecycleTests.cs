@@ -1,9 +1,5 @@
 using MeldeTro.Agent.Configuration;
 using MeldeTro.Agent.SDK.Abstractions;
-using MeldeTro.Agent.SDK.Credentials;
-using MeldeTro.Agent.SDK.Ipc;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace MeldeTro.Agent.Tests;
@@ -17,7 +13,7 @@ public class LifecycleTests
         Assert.Equal(HealthStatus.Unhealthy, extension.GetHealth().Status);
         await Assert.ThrowsAsync<InvalidOperationException>(() => extension.StartAsync(CancellationToken.None));
 
-        await extension.InitializeAsync(new Context(), CancellationToken.None);
+        await extension.InitializeAsync(new ExtensionContext(NullLogger.Instance, null!, null!, null!, Guid.Empty, "", ""), CancellationToken.None);
         await extension.StartAsync(CancellationToken.None);
         Assert.Equal(HealthStatus.Healthy, extension.GetHealth().Status);
 
@@ -43,31 +39,5 @@ public class LifecycleTests
             state.RecordConnectionFailure();
         }
         Assert.Equal(TimeSpan.FromSeconds(30), state.GetBackoffDelay());
-    }
-
-    private sealed class CountingExtension : ExtensionBase
-    {
-        public int Stops { get; private set; }
-        public override string Id => "test.counting";
-        public override string Version => "1.0.0";
-        protected override Task OnInitializeAsync(CancellationToken ct) => Task.CompletedTask;
-        protected override Task OnStartAsync(CancellationToken ct) => Task.CompletedTask;
-
-        protected override Task OnStopAsync(CancellationToken ct)
-        {
-            Stops++;
-            return Task.CompletedTask;
-        }
-    }
-
-    private sealed class Context : IExtensionContext
-    {
-        public ILogger Logger => NullLogger.Instance;
-        public IConfiguration Configuration => null!;
-        public ICoreClient CoreClient => null!;
-        public ICredentialProvider Credentials => null!;
-        public Guid AgentId => Guid.Empty;
-        public string ServerUrl => string.Empty;
-        public string DataDirectory => string.Empty;
     }
 }

@@ -2,7 +2,15 @@ using System.IO.Pipes;
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using MeldeTro.Agent.Configuration;
+using MeldeTro.Agent.Core.Communication;
+using MeldeTro.Agent.Core.Configuration;
+using MeldeTro.Agent.Core.Credentials;
+using MeldeTro.Agent.Core.Ipc;
+using MeldeTro.Agent.Core.Services;
+using MeldeTro.Agent.SDK.Abstractions;
 using MeldeTro.Agent.SDK.Ipc;
+using Microsoft.Extensions.Logging.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -111,5 +119,48 @@ public sealed class StoredCredentialsScope : IDisposable
         {
             File.Delete(CredentialsPath);
         }
+    }
+}
+
+/// <summary>
+/// Core's IPC server, vault and extension manager (with its IPC handlers), wired as the program wires them.
+/// </summary>
+public static class CoreParts
+{
+    public static (NamedPipeIpcServer, ExtensionManagerService, CredentialVault) Create(FakeHttpHandler handler,
+        ProcessIdentityValidator validator, CoreState coreState, string pipeName, bool startRegistration)
+    {
+        var server = new NamedPipeIpcServer(NullLogger<NamedPipeIpcServer>.Instance, validator, pipeName);
+        var vault = new CredentialVault(NullLogger<CredentialVault>.Instance, server);
+        var registration = new RegistrationService(NullLogger<RegistrationService>.Instance, handler.Client(),
+            new AgentSettings(), coreState, vault);
+        if (startRegistration)
+        {
+            _ = registration.StartAsync(CancellationToken.None);
+        }
+        var dataChannel = new DataChannel(handler.Client(), NullLogger<DataChannel>.Instance, coreState);
+        var manager = new ExtensionManagerService(NullLogger<ExtensionManagerService>.Instance, server, validator,
+            vault, dataChannel, registration, coreState.AgentId);
+        return (server, manager, vault);
+    }
+}
+
+/// <summary>
+/// An extension that tells when it has started and counts its stops.
+/// </summary>
+public sealed class CountingExtension : ExtensionBase
+{
+    public const string ExtensionId = "ext.sdk";
+    public TaskCompletionSource Started { get; } = new();
+    public int Stops { get; private set; }
+    public override string Id => ExtensionId;
+    public override string Version => "1.0.0";
+    protected override Task OnInitializeAsync(CancellationToken ct) => Task.CompletedTask;
+    protected override Task OnStartAsync(CancellationToken ct) => Task.FromResult(Started.TrySetResult());
+
+    protected override Task OnStopAsync(CancellationToken ct)
+    {
+        Stops++;
+        return Task.CompletedTask;
     }
 }

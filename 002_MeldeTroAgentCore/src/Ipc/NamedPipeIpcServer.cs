@@ -46,7 +46,8 @@ public class NamedPipeIpcServer : IIpcServer, IAsyncDisposable
     /// <inheritdoc />
     public Task StartAsync(CancellationToken cancellationToken)
     {
-        _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        // Listens until StopAsync; the token only aborts the start, as for a hosted service.
+        _cts = new CancellationTokenSource();
         _acceptLoop = AcceptLoopAsync(_cts.Token);
         _logger.LogInformation("IPC server listening on pipe {PipeName}", PipeName);
         return Task.CompletedTask;
