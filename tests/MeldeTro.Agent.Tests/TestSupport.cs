@@ -164,3 +164,32 @@ public sealed class CountingExtension : ExtensionBase
         return Task.CompletedTask;
     }
 }
+
+/// <summary>
+/// Points the WMI and registry stand-ins at the test data and, off Windows, puts the interpreter
+/// stand-ins of stubs/bin first on PATH, as the README's start does.
+/// </summary>
+public static class StandIns
+{
+    public static void Use()
+    {
+        Environment.SetEnvironmentVariable("WMI_STANDIN_FILE", Path.Combine(AppContext.BaseDirectory, "Data", "wmi.json"));
+        Environment.SetEnvironmentVariable("REGISTRY_STANDIN_FILE", Path.Combine(AppContext.BaseDirectory, "Data", "registry.json"));
+        if (OperatingSystem.IsWindows())
+        {
+            return;
+        }
+
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "MeldeTro.Agent.sln")))
+        {
+            root = root.Parent!;
+        }
+        var bin = Path.Combine(root.FullName, "stubs", "bin");
+        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
+        if (!path.StartsWith(bin + ":"))
+        {
+            Environment.SetEnvironmentVariable("PATH", $"{bin}:{path}");
+        }
+    }
+}

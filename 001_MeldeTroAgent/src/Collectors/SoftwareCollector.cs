@@ -41,6 +41,7 @@ public class SoftwareCollector : IInventoryCollector<IEnumerable<SoftwareInvento
             {
                 // Collect from both 32-bit and 64-bit registry hives
                 CollectFromRegistry(software);
+                CollectFromWmi(software);
             }
             catch (Exception ex)
             {
