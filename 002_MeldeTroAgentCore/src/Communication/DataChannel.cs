@@ -1,6 +1,7 @@
 using MeldeTro.Agent.Core.Configuration;
 using MeldeTro.Contracts.Common;
 using MeldeTro.Contracts.Extensions;
+using MeldeTro.Contracts.Tasks;
 using Microsoft.Extensions.Logging;
 using System.Net;
 using System.Net.Http.Json;
@@ -223,6 +224,39 @@ public class DataChannel
         {
             _logger.LogError(ex, "Error getting extension catalog");
             return new List<ExtensionCatalogEntryDto>();
+        }
+    }
+
+    /// <summary>
+    /// Gets the script tasks the server has pending for this agent.
+    /// </summary>
+    public async Task<List<AgentTaskDto>> GetPendingTasksAsync(CancellationToken ct)
+    {
+        try
+        {
+            // Ensure headers are set
+            EnsureApiKeyHeader();
+
+            var response = await _httpClient.GetAsync($"/api/agents/{AgentId}/tasks", ct);
+
+            if (response.IsSuccessStatusCode)
+            {
+                var result = await response.Content.ReadFromJsonAsync<ApiResponse<List<AgentTaskDto>>>(ct);
+
+                if (result?.Success == true && result.Data != null)
+                {
+                    _logger.LogDebug("Retrieved {Count} pending tasks", result.Data.Count);
+                    return result.Data;
+                }
+            }
+
+            _logger.LogWarning("Failed to get pending tasks: {Status}", response.StatusCode);
+            return new List<AgentTaskDto>();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error getting pending tasks");
+            return new List<AgentTaskDto>();
         }
     }
 
