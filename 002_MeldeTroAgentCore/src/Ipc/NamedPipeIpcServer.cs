@@ -247,31 +247,18 @@ public class NamedPipeIpcServer : IIpcServer, IAsyncDisposable
     private sealed class Connection : IDisposable
     {
         private readonly NamedPipeServerStream _pipe;
-        private readonly StreamWriter _writer;
-        private readonly SemaphoreSlim _writeLock = new(1, 1);
+        private readonly IpcMessageWriter _writer;
 
         public Connection(NamedPipeServerStream pipe)
         {
             _pipe = pipe;
             Reader = new StreamReader(pipe, new UTF8Encoding(false));
-            _writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
+            _writer = new IpcMessageWriter(pipe);
         }
 
         public StreamReader Reader { get; }
 
-        public async Task WriteAsync(IpcMessage message, CancellationToken ct)
-        {
-            var line = JsonSerializer.Serialize(message);
-            await _writeLock.WaitAsync(ct);
-            try
-            {
-                await _writer.WriteLineAsync(line.AsMemory(), ct);
-            }
-            finally
-            {
-                _writeLock.Release();
-            }
-        }
+        public Task WriteAsync(IpcMessage message, CancellationToken ct) => _writer.WriteAsync(message, ct);
 
         public void Dispose() => _pipe.Dispose();
     }
