@@ -10,10 +10,6 @@ namespace MeldeTro.Agent.Tests;
 
 public class ExtensionManagerServiceTests
 {
-    private static readonly string ExtensionsPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-        "DORVOLOR", "MeldeTro", "Agent", "extensions");
-
     private readonly string _pipeName = $"meldetro-test-{Guid.NewGuid():N}";
     private readonly ProcessIdentityValidator _validator = new();
     private readonly CoreState _coreState = new() { AgentId = Guid.NewGuid(), ApiKey = "agent-key" };
@@ -48,6 +44,7 @@ public class ExtensionManagerServiceTests
     public async Task StartedAsHost_StartsAlwaysOnExtensions_SkipsOtherPlatforms_StopsThem()
     {
         using var stored = new StoredCredentialsScope();
+        using var extensions = new ExtensionsFolderScope();
         var suffix = Guid.NewGuid().ToString("N")[..8];
         var started = WriteScriptExtension($"test.started.{suffix}", "[\"windows\", \"linux\"]");
         var skipped = WriteScriptExtension($"test.skipped.{suffix}", "[\"linux\"]");
@@ -90,7 +87,7 @@ public class ExtensionManagerServiceTests
     /// </summary>
     private static string WriteScriptExtension(string id, string platforms)
     {
-        var dir = Path.Combine(ExtensionsPath, id);
+        var dir = Path.Combine(ExtensionsFolderScope.ExtensionsPath, id);
         Directory.CreateDirectory(dir);
         File.WriteAllText(Path.Combine(dir, "run.sh"), "#!/bin/sh\nexec sleep 120\n");
         File.SetUnixFileMode(Path.Combine(dir, "run.sh"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);

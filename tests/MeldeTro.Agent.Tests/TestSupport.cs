@@ -123,6 +123,36 @@ public sealed class StoredCredentialsScope : IDisposable
 }
 
 /// <summary>
+/// Keeps everything in Core's extensions folder aside while a test puts its own extensions there.
+/// </summary>
+public sealed class ExtensionsFolderScope : IDisposable
+{
+    public static readonly string ExtensionsPath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+        "DORVOLOR", "MeldeTro", "Agent", "extensions");
+
+    private readonly string _aside = $"{ExtensionsPath}.aside-{Guid.NewGuid():N}";
+
+    public ExtensionsFolderScope()
+    {
+        if (Directory.Exists(ExtensionsPath))
+        {
+            Directory.Move(ExtensionsPath, _aside);
+        }
+        Directory.CreateDirectory(ExtensionsPath);
+    }
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_aside))
+        {
+            Directory.Delete(ExtensionsPath, true);
+            Directory.Move(_aside, ExtensionsPath);
+        }
+    }
+}
+
+/// <summary>
 /// Core's IPC server, vault and extension manager (with its IPC handlers), wired as the program wires them.
 /// </summary>
 public static class CoreParts
