@@ -27,8 +27,15 @@ public class TaskExecutorTests
     }
 
     [Fact]
-    public async Task ScriptPastItsTimeout_GivesMinus2_UnknownType_GivesMinus99WithNoFileLeft()
+    public async Task ScriptPastItsTimeout_GivesMinus2_UnknownType_GivesMinus99WithNoFileLeft_InAFolderOfTheAgentsOwn()
     {
+        var folder = await _executor.ExecuteAsync(new AgentTaskDto
+        {
+            ExecutionId = Guid.NewGuid(), ScriptType = "python", ScriptContent = "import os\nprint(os.path.dirname(os.path.abspath(__file__)))"
+        });
+        var scriptsPath = folder.Output!.Trim();
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute, File.GetUnixFileMode(scriptsPath));
+
         var slow = await _executor.ExecuteAsync(new AgentTaskDto
         {
             ExecutionId = Guid.NewGuid(), ScriptType = "python", ScriptContent = "import time\ntime.sleep(30)", TimeoutSeconds = 1
@@ -37,6 +44,6 @@ public class TaskExecutorTests
 
         var unknown = new AgentTaskDto { ExecutionId = Guid.NewGuid(), ScriptType = "ruby", ScriptContent = "puts 1" };
         Assert.Equal(-99, (await _executor.ExecuteAsync(unknown)).ExitCode);
-        Assert.Empty(Directory.GetFiles(Path.Combine(Path.GetTempPath(), "MeldeTro", "Scripts"), $"{unknown.ExecutionId}*"));
+        Assert.Empty(Directory.GetFiles(scriptsPath, $"{unknown.ExecutionId}*"));
     }
 }

@@ -17,10 +17,10 @@ public class TaskExecutor
     public TaskExecutor(ILogger<TaskExecutor> logger)
     {
         _logger = logger;
-        // Every job writes into this one shared folder under the service account's temp path. The
-        // constructor creates it, so a later write can assume it exists.
-        _tempPath = Path.Combine(Path.GetTempPath(), "MeldeTro", "Scripts");
-        Directory.CreateDirectory(_tempPath);
+        // Every job writes into this one folder under the service account's temp path. The
+        // constructor creates it with a new random name that only the agent's account may use, so
+        // no other user can make or change it beforehand, and a later write can assume it exists.
+        _tempPath = Directory.CreateTempSubdirectory("MeldeTro-Scripts-").FullName;
     }
 
     public async Task<TaskExecutionResult> ExecuteAsync(AgentTaskDto task, CancellationToken cancellationToken = default)
