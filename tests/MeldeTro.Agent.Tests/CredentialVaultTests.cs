@@ -39,6 +39,8 @@ public class CredentialVaultTests
             vault.HandleKeyExchange(new KeyExchangeRequest("ext.a", Environment.ProcessId + 1, "1.0")));
         Assert.Throws<ArgumentException>(() => vault.HandleKeyExchange(new KeyExchangeRequest("", Environment.ProcessId, "1.0")));
         Assert.Throws<SecurityException>(() =>
+            vault.HandleKeyExchange(new KeyExchangeRequest("ext.b", Environment.ProcessId, "1.0")));
+        Assert.Throws<SecurityException>(() =>
             vault.RequestToken("ext.a", new CredentialRequest { Nonce = "nonce-1", Scope = "credentials:read" }));
     }
 }

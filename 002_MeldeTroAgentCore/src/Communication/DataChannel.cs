@@ -155,6 +155,9 @@ public class DataChannel
 
             // Save to temp file
             var tempFile = Path.GetTempFileName();
+            // The package is unpacked beside the installed version first, so a corrupt package
+            // leaves that version in place.
+            var stagingPath = Path.Combine(targetPath, extensionId + ".download");
             try
             {
                 await using (var fileStream = new FileStream(tempFile, FileMode.Create))
@@ -164,6 +167,7 @@ public class DataChannel
 
                 // Extract to target directory
                 var extensionPath = Path.Combine(targetPath, extensionId);
+                System.IO.Compression.ZipFile.ExtractToDirectory(tempFile, stagingPath);
 
                 // Remove old version if exists
                 if (Directory.Exists(extensionPath))
@@ -171,9 +175,7 @@ public class DataChannel
                     Directory.Delete(extensionPath, true);
                 }
 
-                Directory.CreateDirectory(extensionPath);
-
-                System.IO.Compression.ZipFile.ExtractToDirectory(tempFile, extensionPath);
+                Directory.Move(stagingPath, extensionPath);
 
                 _logger.LogInformation("Extension {ExtensionId} v{Version} extracted to {Path}",
                     extensionId, version, extensionPath);
@@ -185,6 +187,8 @@ public class DataChannel
                 // Cleanup temp file
                 if (File.Exists(tempFile))
                     File.Delete(tempFile);
+                if (Directory.Exists(stagingPath))
+                    Directory.Delete(stagingPath, true);
             }
         }
         catch (Exception ex)

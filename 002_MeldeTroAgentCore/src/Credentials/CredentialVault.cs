@@ -133,13 +133,13 @@ public class CredentialVault : IDisposable
             throw new ArgumentException("ExtensionId is required");
         }
 
-        // Verify the process ID matches the registered one (prevents impersonation)
-        if (_registeredExtensions.TryGetValue(request.ExtensionId, out var registration) &&
+        // Verify the extension is registered and the process ID matches (prevents impersonation)
+        if (!_registeredExtensions.TryGetValue(request.ExtensionId, out var registration) ||
             registration.ProcessId != request.ProcessId)
         {
             _logger.LogWarning(
                 "Key exchange rejected: ProcessId mismatch for {ExtensionId}. Expected {Expected}, got {Actual}",
-                request.ExtensionId, registration.ProcessId, request.ProcessId);
+                request.ExtensionId, registration?.ProcessId, request.ProcessId);
             throw new System.Security.SecurityException("Process ID mismatch - extension may be impersonated");
         }
 

@@ -264,9 +264,13 @@ public class ExtensionManagerService : BackgroundService
 
         // Create extension process wrapper
         var extension = new ExtensionProcess(_logger, manifest, extensionPath, _agentId);
-        // The indexer overwrites, so two folders whose manifests share an Id leave only the last
-        // one found registered.
-        _extensions[manifest.Id] = extension;
+        // The first folder found for an Id is kept, so a second folder whose manifest shares that
+        // Id is skipped instead of starting a process that nothing tracks or stops.
+        if (!_extensions.TryAdd(manifest.Id, extension))
+        {
+            _logger.LogWarning("Extension {Id} is already loaded from another folder, skipping {Path}", manifest.Id, extensionPath);
+            return;
+        }
 
         // Start if always-on
         if (manifest.Lifecycle.Mode == "always-on")
