@@ -181,10 +181,9 @@ public class HardwareCollector : IInventoryCollector<HardwareInventoryDto>
             var adapters = new List<NetworkAdapterDto>();
             
             // First, get network adapters to check if they're connected
-            var adapterStatuses = new Dictionary<int, (string name, string status, string connectionStatus)>();
+            var adapterStatuses = new Dictionary<int, (string name, string netConnectionStatus, string adapterType)>();
             // The statuses are keyed by Index so they can be joined to
-            // Win32_NetworkAdapterConfiguration rows with the same Index. In the tuple, the
-            // "status" field holds NetConnectionStatus and "connectionStatus" holds AdapterType.
+            // Win32_NetworkAdapterConfiguration rows with the same Index.
             using (var adapterSearcher = new ManagementObjectSearcher(
                 "SELECT Index, Name, NetConnectionStatus, AdapterType FROM Win32_NetworkAdapter WHERE PhysicalAdapter=True OR NetConnectionStatus IS NOT NULL"
             ))
@@ -226,7 +225,7 @@ public class HardwareCollector : IInventoryCollector<HardwareInventoryDto>
                         // Known NetConnectionStatus codes map to text. An empty or unlisted code
                         // falls back to "Connected" if any IP is bound, and "Disconnected"
                         // otherwise.
-                        connectionStatus = statusInfo.status switch
+                        connectionStatus = statusInfo.netConnectionStatus switch
                         {
                             "0" => "Disconnected",
                             "1" => "Connecting",
