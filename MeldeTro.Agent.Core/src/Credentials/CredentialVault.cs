@@ -144,11 +144,11 @@ public class CredentialVault : IDisposable
         }
 
         var exchangeKey = DeriveExtensionKey(request.ExtensionId, requestedSessionId: null);
-        var encryptedConfirmation = ProtectedData.Protect(exchangeKey, null, DataProtectionScope.LocalMachine);
+        var encryptedKey = ProtectedData.Protect(exchangeKey, null, DataProtectionScope.LocalMachine);
         CryptographicOperations.ZeroMemory(exchangeKey);
 
         _logger.LogDebug("Issued encryption key to extension {ExtensionId}", request.ExtensionId);
-        return new KeyExchangeResponse(encryptedConfirmation, _currentSessionId, _serverUrl ?? string.Empty);
+        return new KeyExchangeResponse(encryptedKey, _currentSessionId, _serverUrl ?? string.Empty);
     }
 
     public CredentialResponse RequestToken(string extensionId, CredentialRequest request)
@@ -275,7 +275,7 @@ public class CredentialVault : IDisposable
                 _rotationStartedAt = store.RotationStartedAt;
 
                 // Check if current key needs rotation (expired)
-                if (store.CurrentKeyCreatedAt < DateTime.UtcNow.AddDays(-30) && _previousKey == null)
+                if (store.CurrentKeyCreatedAt < DateTime.UtcNow.Add(-_keyLifetime) && _previousKey == null)
                 {
                     _logger.LogInformation("Session key expired, initiating graceful rotation...");
                     InitiateGracefulRotation();
