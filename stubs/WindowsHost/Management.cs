@@ -59,7 +59,7 @@ public sealed class ManagementObjectSearcher : IDisposable
                     .ToDictionary(p => p.Name, p => ToValue(p.Value), StringComparer.OrdinalIgnoreCase);
                 if (where == null || Matches(where, properties))
                 {
-                    instances.Add(new ManagementObject(selected is ["*"]
+                    instances.Add(new ManagementBaseObject(selected is ["*"]
                         ? properties
                         : selected.ToDictionary(name => name, name => properties.GetValueOrDefault(name), StringComparer.OrdinalIgnoreCase)));
                 }
@@ -138,20 +138,6 @@ public class ManagementBaseObject
     /// </summary>
     /// <param name="propertyName">The property name.</param>
     public object? this[string propertyName] => _properties[propertyName];
-}
-
-/// <summary>
-/// One instance of a WMI class.
-/// </summary>
-public class ManagementObject : ManagementBaseObject
-{
-    /// <summary>
-    /// Creates the instance from its properties.
-    /// </summary>
-    /// <param name="properties">The selected properties.</param>
-    public ManagementObject(Dictionary<string, object?> properties) : base(properties)
-    {
-    }
 }
 
 /// <summary>

@@ -638,7 +638,7 @@ public class ExtensionManagerService : BackgroundService
     {
         _logger.LogDebug("Extension {ExtensionId} reported ready", extensionId);
 
-        if (_extensions.TryGetValue(extensionId, out var extension))
+        if (_extensions.ContainsKey(extensionId))
         {
             _logger.LogInformation("Extension {ExtensionId} is fully operational", extensionId);
         }

@@ -176,7 +176,7 @@ public class SoftwareCollector : IInventoryCollector<IEnumerable<SoftwareInvento
             using var searcher = new System.Management.ManagementObjectSearcher(
                 "SELECT Name, Version, Vendor, InstallDate, InstallLocation FROM Win32_Product");
 
-            foreach (System.Management.ManagementObject obj in searcher.Get())
+            foreach (var obj in searcher.Get())
             {
                 var name = obj["Name"]?.ToString();
                 if (string.IsNullOrWhiteSpace(name))
